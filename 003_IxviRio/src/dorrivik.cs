@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using CFLib;
-using CFLib.REG;
+using static CFLib.REG;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using RQLib;

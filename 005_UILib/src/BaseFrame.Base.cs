@@ -19,6 +19,7 @@ using System.Windows.Input;
 using System.Windows.Media;
 using CFLib;
 using MDLib;
+using SQLib;
 using THRLib;
 using UTLib;
 

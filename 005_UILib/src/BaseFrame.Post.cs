@@ -18,6 +18,7 @@ using Imaging = System.Drawing.Imaging;
 using System.Windows;
 using CFLib;
 using MDLib;
+using POST_TIME_TYPE = MDLib.TIME_TYPE;
 using SQLib;
 using THRLib;
 using UTLib;
