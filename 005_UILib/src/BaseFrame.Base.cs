@@ -230,12 +230,18 @@ namespace UILib
 
 		private void ImgProfile_MouseLeftButtonUp(object sender, MouseButtonEventArgs e)
 		{
-
+			Process.Start(new ProcessStartInfo("https://www.threads.net/@" + ThreadsNet.Account.Username) { UseShellExecute = true });
 		}
 
 		private void BtnUpdateFriend_Click(object sender, RoutedEventArgs e)
 		{
-
+			new Thread(new ThreadStart(async () => {
+				if (await ThreadsNet.UpdateProfile()) {
+					UpdateAccountInfor();
+				} else {
+					MessageBox.Show("再ログインするか、別のアカウントを使用してください。");
+				}
+			})).Start();
 		}
 
 		private void BtnLogout_Click(object sender, RoutedEventArgs e)
