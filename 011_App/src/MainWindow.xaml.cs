@@ -12,6 +12,9 @@ namespace ThreadsPoster
 {
     public partial class MainWindow : Window
     {
+        // The size the screen is laid out for; a larger or smaller window scales it.
+        private const double DesignWidth = 1100, DesignHeight = 720;
+
         public MainWindow()
         {
             InitializeComponent();
@@ -34,6 +37,12 @@ namespace ThreadsPoster
         private void Window_StateChanged(object sender, EventArgs e)
         {
             UCBaseFrame.UpdateWindowState(WindowState);
+        }
+
+        private void Window_SizeChanged(object sender, SizeChangedEventArgs e)
+        {
+            double scale = Math.Min(ActualWidth / DesignWidth, ActualHeight / DesignHeight);
+            UCBaseFrame.UpdateScale(scale, scale);
         }
 
         private void Window_PreviewKeyDown(object sender, KeyEventArgs e)
