@@ -59,9 +59,9 @@ namespace UILib
 			DateTime currentTime = DateTime.Now;
 			// Outside schedule mode every tick posts. In schedule mode a tick posts only if a
 			// non-editing schedule matches the current hour and minute; seconds and date are
-			// ignored.
-			if (UCPost.Config.TimeType != POST_TIME_TYPE.SCHEDULE || UCPost.SchedulesList.Count(s => !s.IsEditing && s.Time.Hour == currentTime.Hour && s.Time.Minute == currentTime.Minute) > 0) {
-				IEnumerable<PostModel> posts = UCPost.PostsList.Where(t => !t.IsEditing && t.Status == STATUS_TYPE.IDLE);
+			// ignored. The lists are read on the UI thread, where they are changed.
+			if (UCPost.Config.TimeType != POST_TIME_TYPE.SCHEDULE || Dispatcher.Invoke(() => UCPost.SchedulesList.Count(s => !s.IsEditing && s.Time.Hour == currentTime.Hour && s.Time.Minute == currentTime.Minute)) > 0) {
+				IEnumerable<PostModel> posts = Dispatcher.Invoke(() => UCPost.PostsList.Where(t => !t.IsEditing && t.Status == STATUS_TYPE.IDLE).ToList());
 
 				if (posts.Count() == 0) {
 					// With Loop on, every non-editing post is reset to IDLE and the query runs
@@ -74,11 +74,17 @@ namespace UILib
 							}
 						}));
 
-						posts = UCPost.PostsList.Where(t => !t.IsEditing && t.Status == STATUS_TYPE.IDLE);
+						posts = Dispatcher.Invoke(() => UCPost.PostsList.Where(t => !t.IsEditing && t.Status == STATUS_TYPE.IDLE).ToList());
 					} else {
 						UCPost.UpdateUIByRunning(false);
 						return;
 					}
+				}
+
+				// Loop on with every post being edited leaves none to post, so the job stops.
+				if (posts.Count() == 0) {
+					UCPost.UpdateUIByRunning(false);
+					return;
 				}
 
 				PostModel post = UCPost.Config.Shuff ? posts.ElementAt(Utilities.Random(0, posts.Count() - 1)) : posts.First();
@@ -90,7 +96,7 @@ namespace UILib
 			}
 
 			// Handle post
-			if (UCPost.PostsList.Count(t => !t.IsEditing && t.Status == STATUS_TYPE.IDLE) > 0 || UCPost.Config.Loop) {
+			if (Dispatcher.Invoke(() => UCPost.PostsList.Count(t => !t.IsEditing && t.Status == STATUS_TYPE.IDLE)) > 0 || UCPost.Config.Loop) {
 				if (UCPost.Config.TimeType == POST_TIME_TYPE.INTERVAL) {
 					// Config minutes are turned into ms, so a random draw of 7 from a 5–10 range
 					// gives 420,000 ms.
@@ -118,9 +124,14 @@ namespace UILib
 		{
 			string imagePath = post.Medias;
 			if (!string.IsNullOrEmpty(imagePath)) {
-				// A failed resize returns null, so imagePath is passed on as null after the log
-				// line.
-				imagePath = ResizeImage(imagePath);
+				// A failed resize returns null, and a file that can't be opened as an image throws,
+				// so either way imagePath is passed on as null after the log line.
+				try {
+					imagePath = ResizeImage(imagePath);
+				} catch (Exception ex) {
+					LOG.AppendLog($"{post.Medias} - {ex.Message}");
+					imagePath = null;
+				}
 				if (string.IsNullOrEmpty(imagePath)) {
 					UCPost.AddLog($"[{post.Index}] 画像のサイズ変更に失敗しました");
 				}
@@ -144,7 +155,8 @@ namespace UILib
 
 		private string ResizeImage(string filePath, bool needToFill = true)
 		{
-			Drawing.Image image = Drawing.Image.FromFile(filePath);
+			// Disposed on return, which frees the source file.
+			using Drawing.Image image = Drawing.Image.FromFile(filePath);
 			int srcWidth = image.Width, srcHeight = image.Height;
 			int destWidth = image.Width, destHeight = image.Height;
 			var ratio = (double)destHeight / destWidth;
@@ -181,6 +193,9 @@ namespace UILib
 			// Images are never enlarged. A 200×200 source gets a 320×320 target; its factor of 1.6
 			// is capped to 1, the offsets stay 0 and the canvas is 200×200.
 			if (nPercent > 1) {
+				// The fill offsets were taken at the uncapped factor, so they shrink with it.
+				destX /= nPercent;
+				destY /= nPercent;
 				nPercent = 1;
 			}
 
@@ -203,6 +218,7 @@ namespace UILib
 			// name share one temp file.
 			string resizePath = Path.Combine(TempImageDir, imageName + "_resize.jpg");
 
+			using (bmPhoto)
 			using (Drawing.Graphics grPhoto = Drawing.Graphics.FromImage(bmPhoto)) {
 				grPhoto.InterpolationMode = Drawing2D.InterpolationMode.HighQualityBicubic;
 				grPhoto.CompositingQuality = Drawing2D.CompositingQuality.HighQuality;

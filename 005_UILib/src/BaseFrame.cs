@@ -75,6 +75,9 @@ namespace UILib
 						bitmapImage.UriSource = new Uri(account.ProfilePicture, UriKind.Absolute);
 						bitmapImage.EndInit();
 						ImgProfile.Source = bitmapImage;
+					} else {
+						// An account with no picture clears the one shown before.
+						ImgProfile.Source = null;
 					}
 				}
 			}));

@@ -36,11 +36,11 @@ namespace UILib
         // 添加一条日志
         public void AddLog(string history)
         {
-            // Dispatcher.Invoke blocks until the UI update finishes, so the lock covers the insert
-            // and the trim together.
-            lock (LogObject)
-            {
-                this.Dispatcher.Invoke(() => {
+            // The lock is taken on the UI thread, inside Dispatcher.Invoke, so it covers the insert
+            // and the trim together and a caller waiting on the UI thread never holds it.
+            this.Dispatcher.Invoke(() => {
+                lock (LogObject)
+                {
                     LogsList.Insert(0, new LogModel() { Time = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"), Content = history });
                     // Inserting at index 0 puts the newest entry on top. The oldest entries are
                     // trimmed from the end, so the 2001st entry drops the last one and the count
@@ -49,8 +49,8 @@ namespace UILib
                     {
                         LogsList.RemoveAt(LogsList.Count - 1);
                     }
-                });
-            }
+                }
+            });
         }
 
         // 初始化

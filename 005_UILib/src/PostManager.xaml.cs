@@ -259,7 +259,19 @@ namespace UILib
 				PostsList.Clear();
 			});
 
-			var data = CSV.ReadFromFile(fileName, true, "UTF-8");
+			// A file that can't be read is only logged, as a failed export is, and the import stops.
+			List<string[]> data;
+			try
+			{
+				data = CSV.ReadFromFile(fileName, true, "UTF-8");
+			}
+			catch (Exception ex)
+			{
+				// エラー出力
+				AddLog("データのインポートに失敗しました - " + ex.Message);
+				LOG.AppendLog("Failed to import data - " + ex.Message);
+				return;
+			}
 			foreach (var values in data)
 			{
 				// Rows with fewer than two columns and rows with empty text are dropped, and
@@ -304,8 +316,10 @@ namespace UILib
 		private void ExportPosts(string filePath)
 		{
 			// The column order, text then media, matches the order ImportPosts reads.
+			// The posts are copied on the UI thread, so a change to the list meanwhile can't break
+			// the loop.
 			List<string> lines = new List<string> { "テキスト,メディア" };
-			foreach (var post in PostsList)
+			foreach (var post in this.Dispatcher.Invoke(() => PostsList.ToList()))
 			{
 				List<string> values = new List<string>
 				{
@@ -549,7 +563,8 @@ namespace UILib
 		{
 			var thread = new Thread(() =>
 			{
-				foreach (var post in PostsList)
+				// Loops over a copy taken on the UI thread, as the export does.
+				foreach (var post in this.Dispatcher.Invoke(() => PostsList.ToList()))
 				{
 					// Posts with empty text stay in edit mode and raise no PostUpdated; each
 					// PostUpdated is raised on the worker thread.
