@@ -237,7 +237,7 @@ namespace UILib
 		{
 			new Thread(new ThreadStart(async () => {
 				if (await ThreadsNet.UpdateProfile()) {
-					UpdateAccountInfor();
+					UpdateAccountInfo();
 				} else {
 					MessageBox.Show("再ログインするか、別のアカウントを使用してください。");
 				}
@@ -278,7 +278,7 @@ namespace UILib
 			// a thread-pool thread.
 			new Thread(new ThreadStart(async () => {
 				if (await ThreadsNet.UpdateProfile()) {
-					UpdateAccountInfor();
+					UpdateAccountInfo();
 				} else {
 					Dispatcher.Invoke(new Action(() => {
 						UCAccountSelect.Visibility = Visibility.Visible;

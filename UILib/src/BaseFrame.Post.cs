@@ -18,7 +18,6 @@ using Imaging = System.Drawing.Imaging;
 using System.Windows;
 using CFLib;
 using MDLib;
-using POST_TIME_TYPE = MDLib.TIME_TYPE;
 using SQLib;
 using THRLib;
 using UTLib;
@@ -60,7 +59,7 @@ namespace UILib
 			// Outside schedule mode every tick posts. In schedule mode a tick posts only if a
 			// non-editing schedule matches the current hour and minute; seconds and date are
 			// ignored. The lists are read on the UI thread, where they are changed.
-			if (UCPost.Config.TimeType != POST_TIME_TYPE.SCHEDULE || Dispatcher.Invoke(() => UCPost.SchedulesList.Count(s => !s.IsEditing && s.Time.Hour == currentTime.Hour && s.Time.Minute == currentTime.Minute)) > 0) {
+			if (UCPost.Config.TimeType != TIME_TYPE.SCHEDULE || Dispatcher.Invoke(() => UCPost.SchedulesList.Count(s => !s.IsEditing && s.Time.Hour == currentTime.Hour && s.Time.Minute == currentTime.Minute)) > 0) {
 				IEnumerable<PostModel> posts = Dispatcher.Invoke(() => UCPost.PostsList.Where(t => !t.IsEditing && t.Status == STATUS_TYPE.IDLE).ToList());
 
 				if (posts.Count() == 0) {
@@ -97,17 +96,17 @@ namespace UILib
 
 			// Handle post
 			if (Dispatcher.Invoke(() => UCPost.PostsList.Count(t => !t.IsEditing && t.Status == STATUS_TYPE.IDLE)) > 0 || UCPost.Config.Loop) {
-				if (UCPost.Config.TimeType == POST_TIME_TYPE.INTERVAL) {
+				if (UCPost.Config.TimeType == TIME_TYPE.INTERVAL) {
 					// Config minutes are turned into ms, so a random draw of 7 from a 5–10 range
 					// gives 420,000 ms.
 					UCPost.ActionTimer.Interval = Utilities.Random(UCPost.Config.IntervalMin, UCPost.Config.IntervalMax) * 60 * 1000; //m -> ms
-				} else if (UCPost.Config.TimeType == POST_TIME_TYPE.SCHEDULE) {
+				} else if (UCPost.Config.TimeType == TIME_TYPE.SCHEDULE) {
 					DateTime now = DateTime.Now;
 					// Aligns to the next whole minute: at 10:15:42.3 the next tick is 10:16:00,
 					// 17,700 ms away.
-					DateTime nextExcution = new DateTime(now.Year, now.Month, now.Day, now.Hour, now.Minute, 0).AddMinutes(1);
+					DateTime nextExecution = new DateTime(now.Year, now.Month, now.Day, now.Hour, now.Minute, 0).AddMinutes(1);
 
-					UCPost.ActionTimer.Interval = (nextExcution - now).TotalMilliseconds;
+					UCPost.ActionTimer.Interval = (nextExecution - now).TotalMilliseconds;
 				} else {
 					UCPost.UpdateUIByRunning(false);
 					return;
@@ -137,16 +136,16 @@ namespace UILib
 				}
 			}
 
-			string error = await ThreadsNet.PostAsync(post.Text, imagePath);
+			string result = await ThreadsNet.PostAsync(post.Text, imagePath);
 			// An empty returned string is logged as a failure and marks ERROR; any other string is
 			// logged as is and marks SUCCESS.
-			if (string.IsNullOrEmpty(error)) {
+			if (string.IsNullOrEmpty(result)) {
 				UCPost.AddLog($"[{post.Index}] Threads.net に投稿できません。");
 				Dispatcher.Invoke(new Action(() => {
 					post.Status = STATUS_TYPE.ERROR;
 				}));
 			} else {
-				UCPost.AddLog($"[{post.Index}] {error}");
+				UCPost.AddLog($"[{post.Index}] {result}");
 				Dispatcher.Invoke(new Action(() => {
 					post.Status = STATUS_TYPE.SUCCESS;
 				}));
@@ -177,8 +176,8 @@ namespace UILib
 
 			int srcX = 0, srcY = 0;
 			double destX = 0, destY = 0;
-			var nPercentW = (double)destWidth / (double)srcWidth;
-			var nPercentH = (double)destHeight / (double)srcHeight;
+			var nPercentW = (double)destWidth / srcWidth;
+			var nPercentH = (double)destHeight / srcHeight;
 			double nPercent;
 			// Fill mode scales by the larger factor and centres the image, cropping overflow
 			// through negative offsets. Fit mode scales by the smaller factor with no offset.
@@ -209,7 +208,7 @@ namespace UILib
 				// drawn 150 px up, cropping the top and bottom.
 				bmPhoto = new Drawing.Bitmap(destSideWidth + (int)Math.Round(2 * destX), destSideHeight + (int)Math.Round(2 * destY));
 			} catch (Exception ex) {
-				LOG.AppendLog($"destWidth:{destSideWidth}, destX:{destX}, destHeight:{destSideHeight}, desxtY:{destY}, Width:{destWidth}, Height:{destHeight} - {ex.Message}");
+				LOG.AppendLog($"destWidth:{destSideWidth}, destX:{destX}, destHeight:{destSideHeight}, destY:{destY}, Width:{destWidth}, Height:{destHeight} - {ex.Message}");
 				return null;
 			}
 

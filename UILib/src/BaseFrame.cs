@@ -110,7 +110,7 @@ namespace UILib
 				return;
 			}
 
-			UpdateAccountInfor();
+			UpdateAccountInfo();
 
 			Dispatcher.Invoke(new Action(() => {
 				UCThreadsLogin.Visibility = Visibility.Collapsed;
@@ -118,7 +118,7 @@ namespace UILib
 		}
 
 		#region Profile
-		private void UpdateAccountInfor()
+		private void UpdateAccountInfo()
 		{
 			UpdateProfile(ThreadsNet.Account);
 
