@@ -13,7 +13,6 @@ using System.Threading;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Threading;
-using System.Collections.Generic;
 
 namespace UILib
 {
@@ -50,9 +49,9 @@ namespace UILib
             }
 
             this.Dispatcher.Invoke(() => {
-                foreach (AccountModel ai in accounts)
+                foreach (AccountModel account in accounts)
                 {
-                    AccountsList.Add(ai);
+                    AccountsList.Add(account);
                 }
             });
         }

@@ -46,13 +46,13 @@ namespace UILib
 		/// Each ScheduleModel has a 1-based Index that the add and delete handlers keep equal to
 		/// its position in the list.
 		/// </summary>
-		public System.Collections.ObjectModel.ObservableCollection<ScheduleModel> SchedulesList = new System.Collections.ObjectModel.ObservableCollection<ScheduleModel>();
+		public ObservableCollection<ScheduleModel> SchedulesList = new ObservableCollection<ScheduleModel>();
 
 		/// <summary>
 		/// Follows the same 1-based Index rule as SchedulesList; it is changed on the UI thread,
 		/// and through the Dispatcher from the import thread.
 		/// </summary>
-		public System.Collections.ObjectModel.ObservableCollection<PostModel> PostsList = new System.Collections.ObjectModel.ObservableCollection<PostModel>();
+		public ObservableCollection<PostModel> PostsList = new ObservableCollection<PostModel>();
 
 		/// <summary>
 		/// With AutoReset false, the timer fires once, 100 ms after each Start, and must be started
@@ -719,10 +719,10 @@ namespace UILib
 
 			// Copies this row's text to every post in edit mode, this row included; confirmed
 			// posts keep their own text.
-			var text = (sender as Button).DataContext as PostModel;
+			var source = (sender as Button).DataContext as PostModel;
 			foreach (var post in PostsList.Where(p => p.IsEditing))
 			{
-				post.Text = text.Text;
+				post.Text = source.Text;
 			}
 		}
 
